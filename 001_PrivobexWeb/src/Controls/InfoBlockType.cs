@@ -1,0 +1,23 @@
+using System.Web.UI;
+using Privobex.Web.ClientResources;
+using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.Rendering;
+
+namespace Privobex.Web.Controls
+{
+    /// <summary>
+    /// Block state; None is 0 and is the default for an unset field.
+    /// </summary>
+    public enum InfoBlockType
+    {
+        None,
+        Info,
+        Warning,
+        Error,
+        Success,
+        Drifted,
+        Pending,
+        Executing,
+        Unknown
+    }
+}
