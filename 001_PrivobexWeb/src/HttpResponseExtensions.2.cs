@@ -5,7 +5,7 @@ using System.Web;
 
 namespace Privobex.Web
 {
-    public static class HttpResponseExtensions
+    public static partial class HttpResponseExtensions
     {
         public static void TransmitStream(this HttpResponse response, Stream stream, string fileName)
             => response.TransmitStream(stream, fileName, null);

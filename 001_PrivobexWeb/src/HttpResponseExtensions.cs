@@ -4,7 +4,7 @@ using System.Web;
 
 namespace Privobex.Web
 {
-    public static class HttpResponseExtensions
+    public static partial class HttpResponseExtensions
     {
         /// <summary>
         /// Redirects the client to a new URL without ending execution of the current page.

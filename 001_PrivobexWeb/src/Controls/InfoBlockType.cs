@@ -1,7 +1,5 @@
 using System.Web.UI;
 using Privobex.Web.ClientResources;
-using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Web.Controls
 {

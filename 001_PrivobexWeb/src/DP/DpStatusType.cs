@@ -1,6 +1,4 @@
 using System.Web.UI;
-using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Rendering;
 
 namespace Privobex.Web.DP
 {

@@ -25,7 +25,7 @@ namespace Privobex.Web.DP
 
             this.getStream = getStream;
         }
-        public void WriteHtml(HtmlTextWriter writer)
+        public void WriteHtml(SlimHtmlTextWriter writer)
         {
             using (var stream = this.getStream())
             {

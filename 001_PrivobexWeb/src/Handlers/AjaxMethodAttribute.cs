@@ -11,5 +11,10 @@ namespace Privobex.Web.Handlers
         public AjaxMethodAttribute()
         {
         }
+
+        /// <summary>
+        /// Whether a request must carry the anti-CSRF token of its user.
+        /// </summary>
+        public bool ValidateAntiCsrfToken { get; set; }
     }
 }
