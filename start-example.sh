@@ -12,6 +12,7 @@ psql -X -q -v ON_ERROR_STOP=1 "postgresql://privobex:privobex@127.0.0.1:5432/pri
 dotnet build example/Privobex.Example.csproj -nologo -v q
 
 tmp=$(mktemp -d)
+chmod 755 "$tmp"  # nginx workers write request bodies below it
 cat > "$tmp/nginx.conf" <<CONF
 daemon off;
 pid $tmp/nginx.pid;

@@ -21,6 +21,12 @@ namespace Privobex.Example
             DynamicHttpHandling.AddHandler(args => args.Url == "/async", new AsyncHelloHandler());
             DynamicHttpHandling.AddHandler(args => args.Url == "/old", new RedirectHandler("/hello"));
             DynamicHttpHandling.AddHandler(args => args.Url == "/moved", new RedirectHandler("/hello", true, true));
+
+            DynamicHttpHandling.AddHandler(args => args.Url.StartsWith("/static/"), new StaticHandler());
+            DynamicHttpHandling.AddHandler(args => args.Url.StartsWith("/res/"), new ClientResourceHandler(typeof(Global).Assembly, "/res/"));
+            DynamicHttpHandling.AddHandler(args => args.Url == "/upload", new UploadHandler());
+            DynamicHttpHandling.AddHandler(args => args.Url == "/download", new Handler(Downloads.SendReport));
+            DynamicHttpHandling.AddHandler(args => args.Url == "/xml", new Handler(Downloads.WriteXml));
         }
     }
 }

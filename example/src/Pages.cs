@@ -21,6 +21,7 @@ namespace Privobex.Example
                 foreach (var url in new[]
                 {
                     "/hello", "/hello?fail=yes", "/async", "/old", "/moved?x=1",
+                    "/static/hello.txt", "/static/notes.txt", "/res/Privobex.Example/site.css", "/res/Privobex.Example/readme.txt", "/upload", "/download", "/xml",
                     DynamicHttpHandling.GetJavascriptDataUrl(new Func<int, int, object>(AjaxMethods.Add)) + "?a=2&b=3",
                     DynamicHttpHandling.GetProcessRequestDelegateUrl(AjaxMethods.Echo) + "?text=hi",
                     DynamicHttpHandling.GetAsyncProcessRequestDelegateUrl(AjaxMethods.EchoAsync) + "?text=hi"
