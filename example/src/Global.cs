@@ -4,6 +4,7 @@ using System.Web;
 using Privobex.Data;
 using Privobex.Web;
 using Privobex.Web.Handlers;
+using Privobex.Web.Handlers.Api;
 
 namespace Privobex.Example
 {
@@ -27,6 +28,10 @@ namespace Privobex.Example
             DynamicHttpHandling.AddHandler(args => args.Url == "/upload", new UploadHandler());
             DynamicHttpHandling.AddHandler(args => args.Url == "/download", new Handler(Downloads.SendReport));
             DynamicHttpHandling.AddHandler(args => args.Url == "/xml", new Handler(Downloads.WriteXml));
+
+            ApiKeySecuredHandler.Initialize(typeof(ExampleDb.Outputs), typeof(ExampleDb.Tables), ExampleDb.GetStoredProcs, ExampleDb.GetApiKeys, ExampleDb.GetApiKey, ExampleDb.LogApiRequest);
+            DynamicHttpHandling.AddHandler(args => args.Url.StartsWith("/api/json"), args => new ExampleJsonApi());
+            DynamicHttpHandling.AddHandler(args => args.Url.StartsWith("/api/soap"), args => new ExampleSoapApi());
         }
     }
 }

@@ -138,6 +138,9 @@ namespace Privobex.Web.Handlers.Api
                     else
                         apiArg = null;
                 }
+                // SOAP passes YNIndicator values as strings (see SoapType).
+                if (apiArg is string text && (Nullable.GetUnderlyingType(methodParam.ParameterType) ?? methodParam.ParameterType) == typeof(YNIndicator))
+                    apiArg = YNIndicator.TryParse(text) ?? throw new ArgumentException("Value for \"" + methodParam.Name + "\" must be Y or N.");
 
                 mappedArgs[i] = apiArg;
             }

@@ -344,7 +344,7 @@ namespace Privobex.Web.Handlers.Api
             {
                 // A JSON boolean is accepted directly; otherwise the token is read as a Y/N
                 // string.
-                bool? b = (bool?)value;
+                bool? b = value.Type == JTokenType.Boolean ? (bool?)value : null;
                 if (b != null)
                     return new YNIndicator(b.Value);
 
