@@ -8,16 +8,19 @@ missing=()
 command -v mono >/dev/null || missing+=(mono-complete)
 command -v fastcgi-mono-server4 >/dev/null || missing+=(mono-fastcgi-server4)
 command -v nginx >/dev/null || missing+=(nginx-light)
-command -v pg_ctlcluster >/dev/null && [ -d /etc/postgresql ] || missing+=(postgresql)
+ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || missing+=(postgresql)
 if [ ${#missing[@]} -gt 0 ]; then
     echo "Installing ${missing[*]}" >&2
     $SUDO apt-get update -q >&2
     $SUDO env DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}" >&2
 fi
 
-pg_version=$(ls /etc/postgresql | sort -n | tail -n 1)
-if ! pg_lsclusters -h | awk '{print $4}' | grep -q online; then
-    $SUDO pg_ctlcluster "$pg_version" main start
+if [ -z "$(pg_lsclusters -h)" ]; then
+    $SUDO pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -n 1)" main >&2
+fi
+read -r pg_version pg_cluster pg_status < <(pg_lsclusters -h | awk '{print $1, $2, $4}' | head -n 1)
+if [ "$pg_status" != online ]; then
+    $SUDO pg_ctlcluster "$pg_version" "$pg_cluster" start
 fi
 
 # Runs SQL as the database superuser.

@@ -28,6 +28,7 @@ namespace Privobex.Example
             DynamicHttpHandling.AddHandler(args => args.Url == "/upload", new UploadHandler());
             DynamicHttpHandling.AddHandler(args => args.Url == "/download", new Handler(Downloads.SendReport));
             DynamicHttpHandling.AddHandler(args => args.Url == "/xml", new Handler(Downloads.WriteXml));
+            DynamicHttpHandling.AddHandler(args => args.Url == "/page", new TemplatePage());
 
             ApiKeySecuredHandler.Initialize(typeof(ExampleDb.Outputs), typeof(ExampleDb.Tables), ExampleDb.GetStoredProcs, ExampleDb.GetApiKeys, ExampleDb.GetApiKey, ExampleDb.LogApiRequest);
             DynamicHttpHandling.AddHandler(args => args.Url.StartsWith("/api/json"), args => new ExampleJsonApi());

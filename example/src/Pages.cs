@@ -21,7 +21,7 @@ namespace Privobex.Example
                 foreach (var url in new[]
                 {
                     "/hello", "/hello?fail=yes", "/async", "/old", "/moved?x=1",
-                    "/static/hello.txt", "/static/notes.txt", "/res/Privobex.Example/site.css", "/res/Privobex.Example/readme.txt", "/upload", "/download", "/xml",
+                    "/static/hello.txt", "/static/notes.txt", "/res/Privobex.Example/site.css", "/res/Privobex.Example/readme.txt", "/upload", "/download", "/xml", "/page",
                     DynamicHttpHandling.GetJavascriptDataUrl(new Func<int, int, object>(AjaxMethods.Add)) + "?a=2&b=3",
                     DynamicHttpHandling.GetProcessRequestDelegateUrl(AjaxMethods.Echo) + "?text=hi",
                     DynamicHttpHandling.GetAsyncProcessRequestDelegateUrl(AjaxMethods.EchoAsync) + "?text=hi"
@@ -76,6 +76,42 @@ namespace Privobex.Example
         {
             await Task.Yield();
             context.Response.Write("async delegate: " + context.Request.QueryString["text"]);
+        }
+    }
+}
+
+namespace Privobex.Example
+{
+    using Privobex.Web.Controls;
+    using Privobex.Web.DP;
+
+    /// <summary>
+    /// An HTML page from the embedded template page.html, its placeholders filled by a StyleBlock,
+    /// an HtmlStreamWriter over content.cs.html, a writer action and a text that needs encoding.
+    /// </summary>
+    public sealed class TemplatePage : SimpleHandler
+    {
+        private static readonly FauxMasterPage Template = FauxMasterPage.LoadResource(typeof(TemplatePage).Assembly, "page.html");
+
+        protected override string ResponseContentType => "text/html";
+
+        protected override void ProcessRequest(HttpContext context)
+        {
+            using (var writer = new SlimHtmlTextWriter(context.Response.Output))
+            {
+                Template.Render(writer, new
+                {
+                    Title = "Templates & <placeholders>",
+                    Style = new StyleBlock(".note { color: #336; }"),
+                    Content = new HtmlStreamWriter(() => typeof(TemplatePage).Assembly.GetManifestResourceStream("Privobex.Example.resources.content.cs.html")),
+                    Footer = (Action<SlimHtmlTextWriter>)(w =>
+                    {
+                        w.WriteStartTag("footer");
+                        w.WriteEncodedText("Rendered at " + DateTime.UtcNow.ToString("u"));
+                        w.WriteEndTag();
+                    })
+                });
+            }
         }
     }
 }
