@@ -27,18 +27,11 @@ namespace Privobex.Web.ClientResources
         /// </summary>
         public IClientResourceInfo GetResourceInfo(ClientResourceManager resourceManager)
         {
-            var suffix = "." + this.ResourcePath.Trim('/').Replace('/', '.');
-            var names = this.assembly.GetManifestResourceNames();
-            var name = names.FirstOrDefault(n => n.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
-            bool compressed = name == null;
-            if (compressed)
-                name = names.FirstOrDefault(n => n.EndsWith(suffix + ".gz", StringComparison.OrdinalIgnoreCase));
-            if (name == null)
+            if (this.FindManifestName(out bool compressed) == null)
                 return null;
 
             var location = this.assembly.Location;
-            var lastModified = string.IsNullOrEmpty(location) ? DateTime.Now : File.GetLastWriteTime(location);
-            return new ResourceInfo(name, lastModified, compressed);
+            return new ResourceInfo(string.IsNullOrEmpty(location) ? DateTime.Now : File.GetLastWriteTime(location), compressed);
         }
 
         /// <summary>
@@ -47,10 +40,10 @@ namespace Privobex.Web.ClientResources
         /// </summary>
         public void WriteResource(Stream output, ClientResourceManager resourceManager, bool compressed)
         {
-            var info = (ResourceInfo)this.GetResourceInfo(resourceManager) ?? throw new FileNotFoundException("Resource " + this.ResourcePath + " does not exist.");
-            using (var stream = this.assembly.GetManifestResourceStream(info.ManifestName))
+            var name = this.FindManifestName(out bool isCompressed) ?? throw new FileNotFoundException("Resource " + this.ResourcePath + " does not exist.");
+            using (var stream = this.assembly.GetManifestResourceStream(name))
             {
-                if (info.IsCompressed && !compressed)
+                if (isCompressed && !compressed)
                 {
                     using (var unzipped = new GZipStream(stream, CompressionMode.Decompress))
                         unzipped.CopyTo(output);
@@ -62,16 +55,26 @@ namespace Privobex.Web.ClientResources
             }
         }
 
+        /// <summary>
+        /// Returns the name of the plain resource, else of its gzipped copy, else null.
+        /// </summary>
+        private string FindManifestName(out bool compressed)
+        {
+            var suffix = "." + this.ResourcePath.Trim('/').Replace('/', '.');
+            var names = this.assembly.GetManifestResourceNames();
+            var name = names.FirstOrDefault(n => n.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
+            compressed = name == null;
+            return name ?? names.FirstOrDefault(n => n.EndsWith(suffix + ".gz", StringComparison.OrdinalIgnoreCase));
+        }
+
         private sealed class ResourceInfo : IClientResourceInfo
         {
-            public ResourceInfo(string manifestName, DateTime lastModified, bool isCompressed)
+            public ResourceInfo(DateTime lastModified, bool isCompressed)
             {
-                this.ManifestName = manifestName;
                 this.LastModified = lastModified;
                 this.IsCompressed = isCompressed;
             }
 
-            public string ManifestName { get; }
             public DateTime LastModified { get; }
             public bool IsCompressed { get; }
         }
