@@ -7,17 +7,18 @@ namespace Privobex.Web.Controls
     /// </summary>
     public sealed class Element : ISimpleControl
     {
+        private readonly string tagName;
+
         public Element(string tagName)
         {
-            this.TagName = tagName;
+            this.tagName = tagName;
         }
 
-        public string TagName { get; }
         public IDictionary<string, string> Attributes { get; } = new Dictionary<string, string>();
 
         public void WriteHtml(SlimHtmlTextWriter writer)
         {
-            writer.WriteStartTag(this.TagName);
+            writer.WriteStartTag(this.tagName);
             foreach (var attribute in this.Attributes)
                 writer.WriteAttribute(attribute.Key, attribute.Value);
             writer.WriteEndTag();
