@@ -54,7 +54,7 @@ namespace Privobex.Data
         /// </summary>
         public void ExecuteNonQuery(string storedProcName, params GenericDbParameter[] parameters)
         {
-            var connection = this.connection ?? this.KeepConnection(this.CreateConnection());
+            var connection = this.OpenConnection();
             try
             {
                 using (var command = this.CreateCommand(storedProcName, parameters, connection))
@@ -70,7 +70,7 @@ namespace Privobex.Data
         }
         public async Task ExecuteNonQueryAsync(string storedProcName, params GenericDbParameter[] parameters)
         {
-            var connection = this.connection ?? this.KeepConnection(await this.CreateConnectionAsync().ConfigureAwait(false));
+            var connection = await this.OpenConnectionAsync().ConfigureAwait(false);
             try
             {
                 using (var command = this.CreateCommand(storedProcName, parameters, connection))
@@ -90,7 +90,7 @@ namespace Privobex.Data
         /// </summary>
         public DataSet ExecuteDataSet(string storedProcName, params GenericDbParameter[] parameters)
         {
-            var connection = this.connection ?? this.KeepConnection(this.CreateConnection());
+            var connection = this.OpenConnection();
             try
             {
                 var dataSet = new DataSet();
@@ -120,7 +120,7 @@ namespace Privobex.Data
         }
         public async Task<DataSet> ExecuteDataSetAsync(string storedProcName, params GenericDbParameter[] parameters)
         {
-            var connection = this.connection ?? this.KeepConnection(await this.CreateConnectionAsync().ConfigureAwait(false));
+            var connection = await this.OpenConnectionAsync().ConfigureAwait(false);
             try
             {
                 var dataSet = new DataSet();
@@ -158,6 +158,11 @@ namespace Privobex.Data
             this.connection = null;
         }
 
+        /// <summary>
+        /// Returns the kept connection, else a new one, which is kept when keepConnection is set.
+        /// </summary>
+        private DbConnection OpenConnection() => this.connection ?? this.KeepConnection(this.CreateConnection());
+        private async Task<DbConnection> OpenConnectionAsync() => this.connection ?? this.KeepConnection(await this.CreateConnectionAsync().ConfigureAwait(false));
         private DbConnection KeepConnection(DbConnection connection)
         {
             if (this.keepConnection)
