@@ -71,10 +71,11 @@ namespace Privobex.Tests
             Assert.Equal("application/json", request.ResponseHeaders["Content-Type"]);
             Assert.Equal("{\"number\":42,\"flag\":true,\"when\":\"2024-02-03T00:00:00\",\"text\":\"query\",\"ratio\":0.5}", request.ResponseText);
 
-            var gzipped = Http.Get(url + "?number=1&flag=false&when=&ratio=2.5", ("Accept-Encoding", "gzip, deflate"));
+            var gzipped = Http.Get(url + "?number=1&flag=false&when=&ratio=2.5&text=" + HttpUtility.UrlEncode("\"say \\\"hi\\\"\""), ("Accept-Encoding", "gzip, deflate"));
             Assert.Equal("gzip", gzipped.ResponseHeaders["Content-Encoding"]);
             using (var reader = new StreamReader(new GZipStream(new MemoryStream(gzipped.ResponseBody), CompressionMode.Decompress)))
-                Assert.Equal("{\"number\":1,\"flag\":false,\"when\":null,\"text\":\"default\",\"ratio\":2.5}", reader.ReadToEnd());
+                Assert.Equal("{\"number\":1,\"flag\":false,\"when\":null,\"text\":\"say \\\"hi\\\"\",\"ratio\":2.5}", reader.ReadToEnd());
+            Assert.Equal("\"hello \"", Http.Get(Ajax.GetUrl(new Func<string, object>(new Stateless().Greet)) + "?name=null").ResponseText);
 
             Assert.Equal("\"hello you\"", Http.Get(Ajax.GetUrl(new Func<string, object>(new Stateless().Greet)) + "?name=you").ResponseText);
             Assert.Equal("\"Stateless\"", Http.Get(Ajax.GetUrl(new Func<object>(Generic<Stateless>.TypeName))).ResponseText);

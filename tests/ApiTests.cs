@@ -12,6 +12,7 @@ using System.Web.Services;
 using Privobex.Data;
 using Privobex.Web;
 using Privobex.Web.Handlers.Api;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Privobex.Tests
@@ -52,7 +53,7 @@ namespace Privobex.Tests
         public static readonly List<string> Touched = new List<string>();
 
         public static void Touch(string Text_Value) => Touched.Add(Text_Value);
-        public static Tables.Item GetItem(int Item_Id) => Items.FirstOrDefault(i => i.Item_Id == Item_Id);
+        public static Tables.Item GetItem(int Item_Id) => Items.First(i => i.Item_Id == Item_Id);
         public static IList<Tables.Item> GetItems(YNIndicator? Active_Indicator = null) => Items.Where(i => Active_Indicator == null || i.Active_Indicator == Active_Indicator.Value).ToList();
         public static Outputs.ItemsAndTags GetItemsAndTags() => new Outputs.ItemsAndTags { Items = Items, Tags = new[] { new Tables.Tag { Item_Id = 1, Tag_Name = "first" } } };
         public static int? CountItems(int? Item_Count = null) => Items.Count;
@@ -127,12 +128,14 @@ namespace Privobex.Tests
                 Api("PUT", "/api/json/GetItems"),
                 Api("GET", "/api/json/NoSuchMethod"),
                 Api("GET", "/api/json/GetItem?Item_Id=abc"),
-                Api("GET", "/api/json/GetItems?Active_Indicator=maybe")
+                Api("GET", "/api/json/GetItems?Active_Indicator=maybe"),
+                Api("GET", "/api/json/GetItem?Item_Id=99")
             };
 
-            Assert.Equal(new[] { 403, 403, 405, 404, 400, 400 }, answers.Select(a => a.Status));
+            Assert.Equal(new[] { 403, 403, 405, 404, 400, 400, 500 }, answers.Select(a => a.Status));
             Assert.Equal(new[] { 403, 403, 405, 404, 400, 400 }, Log.Select(l => l.ResponseStatusCode));
             Assert.Equal("Use of the native API is forbidden with the specified API key.", answers[0].ResponseText);
+            Assert.Equal("An internal error occurred.", answers[6].ResponseText);
             Assert.Equal("unknown", Log[0].ApiKey);
             Assert.Equal(answers[3].ResponseText, Encoding.UTF8.GetString(Log[3].ResponseBody));
         }
@@ -147,6 +150,7 @@ namespace Privobex.Tests
             Assert.Equal(inactive, Api("POST", "/api/json/GetItems", key: null, contentType: "application/x-www-form-urlencoded", body: "API_Key=full&Active_Indicator=false").ResponseText);
             Assert.Equal(active, Api("POST", "/api/json/GetItems", key: null, contentType: "application/json", body: "{\"API_Key\":\"full\",\"Active_Indicator\":true}").ResponseText);
             Assert.Equal(inactive, Api("POST", "/api/json/GetItems", contentType: "application/json", body: "{\"Active_Indicator\":\"N\"}").ResponseText);
+            Assert.Equal(2, JArray.Parse(Api("POST", "/api/json/GetItems", contentType: "application/json", body: "{\"Active_Indicator\":null}").ResponseText).Count);
 
             Assert.Equal("{\"Item_Id\":2,\"Item_Name\":\"two\",\"Active_Indicator\":false}", Api("GET", "/api/json/GetItem?item_id=2").ResponseText);
             Assert.Equal("2", Api("GET", "/api/json/CountItems").ResponseText);
@@ -154,6 +158,8 @@ namespace Privobex.Tests
             Assert.Equal(200, touched.Status);
             Assert.Empty(touched.ResponseBody);
             Assert.Contains("from json", TestDb.Touched);
+            Api("POST", "/api/json/Touch", contentType: "application/json", body: "{\"Text_Value\":null}");
+            Assert.Null(TestDb.Touched.Last());
         }
 
         [Fact]

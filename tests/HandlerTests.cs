@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Text;
 using System.Threading.Tasks;
@@ -65,11 +66,38 @@ namespace Privobex.Tests
             DynamicHttpHandling.AddHandler(args => args.Url == "/redirect/temporary", new RedirectHandler("/target"));
             DynamicHttpHandling.AddHandler(args => args.Url == "/redirect/permanent", new RedirectHandler("/target", true, true));
 
-            var temporary = Http.Get("/redirect/temporary?x=1");
+            // The application's request is completed, as the host sees it: Mono reads the current
+            // context's configuration while redirecting, so the application paths are set meanwhile.
+            var stopProcessing = typeof(HttpApplication).GetField("stop_processing", BindingFlags.Instance | BindingFlags.NonPublic);
+            TestWorkerRequest redirect(string url)
+            {
+                var application = new HttpApplication();
+                var request = new TestWorkerRequest("GET", url);
+                AppDomain.CurrentDomain.SetData(".appVPath", "/");
+                AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+                try
+                {
+                    Http.Send(request, context =>
+                    {
+                        context.ApplicationInstance = application;
+                        HttpContext.Current = context;
+                    });
+                }
+                finally
+                {
+                    HttpContext.Current = null;
+                    AppDomain.CurrentDomain.SetData(".appVPath", null);
+                    AppDomain.CurrentDomain.SetData(".appPath", null);
+                }
+                Assert.True((bool)stopProcessing.GetValue(application));
+                return request;
+            }
+
+            var temporary = redirect("/redirect/temporary?x=1");
             Assert.Equal(302, temporary.Status);
             Assert.Equal("/target", temporary.ResponseHeaders["Location"]);
 
-            var permanent = Http.Get("/redirect/permanent?x=1&y=2");
+            var permanent = redirect("/redirect/permanent?x=1&y=2");
             Assert.Equal(301, permanent.Status);
             Assert.Equal("/target?x=1&y=2", permanent.ResponseHeaders["Location"]);
         }

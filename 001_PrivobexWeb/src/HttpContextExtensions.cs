@@ -27,8 +27,9 @@ namespace Privobex.Web
             if (!string.IsNullOrEmpty(etag))
                 context.Response.Cache.SetETag(etag);
 
+            // A tag to compare against the client's If-None-Match decides alone, as RFC 7232 asks.
             string value = context.Request.Headers["If-Modified-Since"];
-            if (value != null)
+            if (value != null && (string.IsNullOrEmpty(etag) || context.Request.Headers["If-None-Match"] == null))
             {
                 DateTime timestamp;
                 // The one-minute allowance absorbs the loss of sub-second precision in the HTTP

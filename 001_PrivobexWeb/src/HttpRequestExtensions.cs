@@ -77,7 +77,7 @@ namespace Privobex.Web
                         .Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)
                         .Where(r => !string.IsNullOrWhiteSpace(r))
                         .Select(r => r.Split(new[] { ':' }, 2))
-                        .ToDictionary(p => p[0].Trim(), p => p[1].Trim());
+                        .ToDictionary(p => p[0].Trim(), p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
 
                     // Plus 4 steps over the CRLF CRLF that ends the headers.
                     request.InputStream.Position = part.Offset + headerIndex + 4;
@@ -92,7 +92,7 @@ namespace Privobex.Web
                     CopyLength(request.InputStream, tempFile, streamLength);
                     tempFile.Position = 0;
 
-                    var file = HttpPostedFile.Create(tempFile, headers.GetValueOrDefault("Content-Type", "application/octet-stream"), headers.GetValueOrDefault("Content-Disposition"));
+                    var file = HttpPostedFile.Create(tempFile, headers.GetValueOrDefault("Content-Type", "application/octet-stream"), headers.GetValueOrDefault("Content-Disposition", string.Empty));
 
                     if (file != null)
                         files.Add(file);

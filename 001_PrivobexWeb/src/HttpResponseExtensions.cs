@@ -7,23 +7,26 @@ namespace Privobex.Web
     public static partial class HttpResponseExtensions
     {
         /// <summary>
-        /// Redirects the client to a new URL without ending execution of the current page.
+        /// Redirects the client to a new URL and completes the request, without ending execution
+        /// of the current page.
         /// </summary>
         /// <param name="response">HTTP response.</param>
         /// <param name="url">The target location.</param>
         public static void RedirectAndCompleteRequest(this HttpResponse response, string url)
         {
             response.Redirect(url, false);
+            HttpContext.Current?.ApplicationInstance?.CompleteRequest();
         }
         /// <summary>
-        /// Redirects a client to a new URL without ending execution of the current page
-        /// and sends an HTTP status code of 301 (Moved Permanently) to the client.
+        /// Redirects a client to a new URL and completes the request, without ending execution of
+        /// the current page, and sends an HTTP status code of 301 (Moved Permanently) to the client.
         /// </summary>
         /// <param name="response">HTTP response.</param>
         /// <param name="url">The target location.</param>
         public static void RedirectPermanentAndCompleteRequest(this HttpResponse response, string url)
         {
             response.RedirectPermanent(url, false);
+            HttpContext.Current?.ApplicationInstance?.CompleteRequest();
         }
 
         public static bool IsRequestBeingRedirectedThatAlsoWorksOnLinux(this HttpResponse response)

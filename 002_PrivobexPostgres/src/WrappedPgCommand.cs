@@ -141,14 +141,14 @@ namespace Privobex.Postgres
             try
             {
                 this.EnsureTransaction();
-                reader = (NpgsqlDataReader)await this.command.ExecuteReaderAsync(behavior).ConfigureAwait(false);
+                reader = (NpgsqlDataReader)await this.command.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false);
                 var cursors = await GetCursorsIfDataSetAsync(reader, cancellationToken).ConfigureAwait(false);
                 if (cursors != null)
                 {
                     reader.Dispose();
                     reader = null;
                     this.secondaryCommand = this.CreateSecondaryCommand(cursors);
-                    return await this.secondaryCommand.ExecuteReaderAsync(behavior).ConfigureAwait(false);
+                    return await this.secondaryCommand.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false);
                 }
 
                 return reader;

@@ -40,8 +40,8 @@ namespace Privobex.Web.ClientResources
         /// </summary>
         private static Lazy<IEnumerable<ClientResource>> CommonStylesLazy = new Lazy<IEnumerable<ClientResource>>(() => Array.AsReadOnly(new StylesheetResource[]
         {
-            new StylesheetResource(typeof(ValdeTorCR).Assembly, "styles/common.css"),
             new StylesheetResource(typeof(ValdeTorCR).Assembly, "styles/normalize.css"),
+            new StylesheetResource(typeof(ValdeTorCR).Assembly, "styles/common.css"),
             new StylesheetResource(typeof(ValdeTorCR).Assembly, "styles/fonts.css"),
             new StylesheetResource(typeof(ValdeTorCR).Assembly, "styles/icons.css"),
             new StylesheetResource(typeof(ValdeTorCR).Assembly, "styles/controls.css")

@@ -202,7 +202,7 @@ namespace Privobex.Web.Handlers
         private static object ConvertText(string text, Type type)
         {
             if (type == typeof(string))
-                return text;
+                return UnescapeText(text);
 
             if (string.IsNullOrEmpty(text))
                 return null;

@@ -6,19 +6,19 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.Web.Controls.Layout
 {
     /// <summary>
-    /// Tab strip with the "tabs hollow" classes; supports collection initializer syntax via Add.
+    /// Tab strip with the "tabs solid" classes; supports collection initializer syntax via Add.
     /// </summary>
     public sealed class SolidTabs : Ul, IEnumerable
     {
         public SolidTabs()
         {
             // Assigning Class replaces any classes set before.
-            this.Class = "tabs hollow";
+            this.Class = "tabs solid";
         }
         public SolidTabs(IEnumerable<Tab> tabs)
             : base(tabs)
         {
-            this.Class = "tabs hollow";
+            this.Class = "tabs solid";
         }
 
         public void Add(string text, string href, bool current = false)

@@ -164,8 +164,8 @@ namespace Privobex.Web.Handlers.Api
                     using (var bsr = new RequestInputStreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                     using (var jt = new JsonTextReader(bsr))
                     {
-                        // A JSON body that is not an object makes JObject.Load throw here.
-                        foreach (var property in JObject.Load(jt).Properties())
+                        // A JSON body that is not an object is refused with 400.
+                        foreach (var property in LoadJsonBody(jt).Properties())
                         {
                             if (string.Equals(property.Name, "API_Key", StringComparison.OrdinalIgnoreCase))
                                 apiKeyText = (string)property;
@@ -192,6 +192,17 @@ namespace Privobex.Web.Handlers.Api
             }
 
             return new WrappedApiKey(apiKeyText, apiKey);
+        }
+        internal static JObject LoadJsonBody(JsonReader reader)
+        {
+            try
+            {
+                return JObject.Load(reader);
+            }
+            catch (JsonReaderException ex)
+            {
+                throw new HttpException(400, "The request body is not a JSON object: " + ex.Message);
+            }
         }
         private static async Task LogApiAccess(HttpRequest request, byte[] responseBody, WrappedApiKey apiKey, int responseCode)
         {

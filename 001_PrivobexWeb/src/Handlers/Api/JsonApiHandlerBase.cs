@@ -89,9 +89,8 @@ namespace Privobex.Web.Handlers.Api
                 using (var streamReader = new ApiKeySecuredHandler.RequestInputStreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                 using (var reader = new JsonTextReader(streamReader))
                 {
-                    // The body must be a JSON object; an array or scalar root makes JObject.Load
-                    // throw, which surfaces as a 500.
-                    var root = JObject.Load(reader);
+                    // The body must be a JSON object; an array or scalar root is refused with 400.
+                    var root = LoadJsonBody(reader);
 
                     foreach (var jprop in root.Properties())
                     {
@@ -331,7 +330,7 @@ namespace Privobex.Web.Handlers.Api
         private static object CoerceProperty(Type targetType, JToken value)
         {
             Type actualType = Nullable.GetUnderlyingType(targetType) ?? targetType;
-            if ((object)value == null)
+            if ((object)value == null || value.Type == JTokenType.Null)
             {
                 // Null is allowed only for reference types or Nullable<T>; a plain value-type
                 // parameter rejects it.

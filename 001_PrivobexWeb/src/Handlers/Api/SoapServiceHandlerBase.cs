@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Web.Services;
 using System.Web.Services.Protocols;
+using Privobex.Diagnostics;
 
 namespace Privobex.Web.Handlers.Api
 {
@@ -28,14 +29,15 @@ namespace Privobex.Web.Handlers.Api
         void IHttpHandler.ProcessRequest(HttpContext context)
         {
             var handler = CoreGetHandler(this.serviceType, context, context.Request, context.Response);
-            // Any exception thrown while processing is discarded, so the response keeps whatever
-            // the inner handler already wrote.
+            // Any exception thrown while processing is logged and passed on to the host.
             try
             {
                 handler.ProcessRequest(context);
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Log(MessageLevel.Error, "Unhandled exception processing " + context.Request.Path, null, ex.ToString(), ex);
+                throw;
             }
         }
 

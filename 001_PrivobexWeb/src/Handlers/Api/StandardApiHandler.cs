@@ -34,9 +34,9 @@ namespace Privobex.Web.Handlers.Api
             }
             catch (Exception ex)
             {
-                // The raw exception message is returned with status 500, and the full exception is
+                // Only a generic message is returned with status 500, and the full exception is
                 // logged.
-                WriteError(context, 500, ex.Message);
+                WriteError(context, 500, "An internal error occurred.");
                 Logger.Log(MessageLevel.Error, "Unhandled exception processing " + context.Request.Path, null, ex.ToString(), ex);
             }
         }
