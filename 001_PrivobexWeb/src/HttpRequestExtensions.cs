@@ -50,12 +50,12 @@ namespace Privobex.Web
             var files = new List<HttpPostedFile>();
 
             //The first boundary
-            var boundaryBytes = "\r\n--" + boundary;
-            var segments = new StreamSearcher(UTF8Encoding.GetBytes(boundaryBytes));
+            var boundaryText = "\r\n--" + boundary;
+            var boundarySearcher = new StreamSearcher(UTF8Encoding.GetBytes(boundaryText));
             // Skips the leading "--" plus boundary plus CRLF; for a 10-character boundary the scan
             // starts at offset 14, so each later boundary is found with its preceding CRLF.
             request.InputStream.Position = boundary.Length + 4; // --<boundary>\r\n
-            var parts = segments.FindAll(request.InputStream).ToList();
+            var parts = boundarySearcher.FindAll(request.InputStream).ToList();
 
             var headerSearcher = new StreamSearcher(UTF8Encoding.GetBytes("\r\n\r\n"));
 
@@ -71,7 +71,6 @@ namespace Privobex.Web
                     byte[] headerBytes = new byte[headerIndex];
                     request.InputStream.Position = part.Offset;
                     request.InputStream.Read(headerBytes, 0, headerBytes.Length);
-                    var header = UTF8Encoding.GetString(headerBytes);
 
                     var headers = UTF8Encoding.GetString(headerBytes)
                         .Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)

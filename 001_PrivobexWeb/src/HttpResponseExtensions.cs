@@ -41,7 +41,7 @@ namespace Privobex.Web
             string eTag;
             var now = DateTime.Now;
             if (lastModified > now)
-                lastModified = new DateTime(now.Ticks - (now.Ticks % 10000000));
+                lastModified = new DateTime(now.Ticks - (now.Ticks % TimeSpan.TicksPerSecond));
             long time = lastModified.ToFileTime();
             long nowTime = now.ToFileTime();
             string s = time.ToString("X8", CultureInfo.InvariantCulture);

@@ -141,7 +141,7 @@ namespace Privobex.Postgres
             try
             {
                 this.EnsureTransaction();
-                reader = (NpgsqlDataReader)await this.command.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false);
+                reader = await this.command.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false);
                 var cursors = await GetCursorsIfDataSetAsync(reader, cancellationToken).ConfigureAwait(false);
                 if (cursors != null)
                 {

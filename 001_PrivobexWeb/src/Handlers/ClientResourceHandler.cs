@@ -13,7 +13,7 @@ namespace Privobex.Web.Handlers
         /// <summary>
         /// Resources are served only from this one assembly.
         /// </summary>
-        private Assembly ass;
+        private Assembly assembly;
         private String baseResourceUrl;
         private int trimLength;
         private bool doNotThrow404;
@@ -45,7 +45,7 @@ namespace Privobex.Web.Handlers
                 throw new ArgumentNullException("embeddedIn");
             }
 
-            this.ass = embeddedIn;
+            this.assembly = embeddedIn;
 
             if (baseResourceUrl == null)
             {
@@ -57,7 +57,7 @@ namespace Privobex.Web.Handlers
                 this.baseResourceUrl = baseResourceUrl;
                 // Trims the base path plus the assembly name segment; e.g. base "/res/" with
                 // assembly "App.Web" gives "/res/App.Web/", length 13.
-                this.trimLength = ("/" + this.baseResourceUrl.Trim('/') + "/" + this.ass.GetName().Name + "/").Length;
+                this.trimLength = ("/" + this.baseResourceUrl.Trim('/') + "/" + this.assembly.GetName().Name + "/").Length;
             }
         }
 
@@ -67,7 +67,7 @@ namespace Privobex.Web.Handlers
             // Assumes the request path starts with the base URL and assembly segment; a shorter
             // path makes Substring throw.
             var path = context.Request.Url.AbsolutePath.Substring(this.trimLength);
-            var resource = new ClientResource(this.ass, path);
+            var resource = new ClientResource(this.assembly, path);
             var resourceManager = new ClientResourceManager(this.baseResourceUrl, context.Server.MapPath);
 
             var entry = resource.GetResourceInfo(resourceManager);
@@ -81,8 +81,7 @@ namespace Privobex.Web.Handlers
                 }
                 else
                 {
-                    string message = "Resource " + path + " does not exist.";
-                    throw new HttpException(404, message);
+                    throw new HttpException(404, "Resource " + path + " does not exist.");
                 }
             }
 

@@ -13,7 +13,7 @@ namespace Privobex.Web.Handlers
     /// </summary>
     public class StaticHandler : Handler
     {
-        private Func<GetHandlerParams, string> searchDelegate;
+        private Func<GetHandlerParams, string> getPhysicalPath;
 
         public StaticHandler() : this(args => args.PathTranslated) { }
         public StaticHandler(Func<GetHandlerParams, string> getPhysicalPath)
@@ -21,12 +21,12 @@ namespace Privobex.Web.Handlers
             if (getPhysicalPath == null)
                 throw new ArgumentNullException(nameof(getPhysicalPath));
 
-            this.searchDelegate = getPhysicalPath;
+            this.getPhysicalPath = getPhysicalPath;
         }
 
         public override IHttpHandler GetHttpHandler(GetHandlerParams args)
         {
-            var requestedDiskPath = this.searchDelegate(args);
+            var requestedDiskPath = this.getPhysicalPath(args);
             if (FileExists(requestedDiskPath, out string actualDiskPath, out bool compressed))
             {
                 // meh, easier to stash these vars

@@ -161,11 +161,11 @@ namespace Privobex.Web.Handlers.Api
                 {
                     // This reader leaves the input stream open and rewinds it on dispose, so the
                     // handler and the request logging can read the body again.
-                    using (var bsr = new RequestInputStreamReader(context.Request.InputStream, context.Request.ContentEncoding))
-                    using (var jt = new JsonTextReader(bsr))
+                    using (var streamReader = new RequestInputStreamReader(context.Request.InputStream, context.Request.ContentEncoding))
+                    using (var reader = new JsonTextReader(streamReader))
                     {
                         // A JSON body that is not an object is refused with 400.
-                        foreach (var property in LoadJsonBody(jt).Properties())
+                        foreach (var property in LoadJsonBody(reader).Properties())
                         {
                             if (string.Equals(property.Name, "API_Key", StringComparison.OrdinalIgnoreCase))
                                 apiKeyText = (string)property;

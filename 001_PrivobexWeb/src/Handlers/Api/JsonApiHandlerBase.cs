@@ -62,7 +62,7 @@ namespace Privobex.Web.Handlers.Api
             // parameters.
             arguments.Remove("API_Key");
 
-            var arguments2 = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            var typedArguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
             // Names that match no declared parameter are skipped silently; keys are stored under
             // the parameter's declared spelling.
@@ -74,7 +74,7 @@ namespace Privobex.Web.Handlers.Api
 
                 try
                 {
-                    arguments2[parameter.Name] = CoerceString(parameter.Type, raw.Value);
+                    typedArguments[parameter.Name] = CoerceString(parameter.Type, raw.Value);
                 }
                 catch (Exception ex)
                 {
@@ -103,7 +103,7 @@ namespace Privobex.Web.Handlers.Api
 
                         try
                         {
-                            arguments2[parameter.Name] = CoerceProperty(parameter.Type, jprop.Value);
+                            typedArguments[parameter.Name] = CoerceProperty(parameter.Type, jprop.Value);
                         }
                         catch (Exception ex)
                         {
@@ -116,7 +116,7 @@ namespace Privobex.Web.Handlers.Api
             object result;
             try
             {
-                result = method.Invoke(arguments2);
+                result = method.Invoke(typedArguments);
             }
             catch (ArgumentException ex)
             {
@@ -175,17 +175,17 @@ namespace Privobex.Web.Handlers.Api
         /// <summary>
         /// Renders one method: name, description, argument list, return shape and remarks.
         /// </summary>
-        private static void WriteMethodInfo(SlimHtmlTextWriter writer, ApiMethodInfo storedProcRow)
+        private static void WriteMethodInfo(SlimHtmlTextWriter writer, ApiMethodInfo apiMethod)
         {
-            WriteElementString(writer, "h2", storedProcRow.Name);
-            WriteElementString(writer, "p", storedProcRow.Description);
+            WriteElementString(writer, "h2", apiMethod.Name);
+            WriteElementString(writer, "p", apiMethod.Description);
 
             writer.WriteStartTag("p");
             WriteElementString(writer, "em", "Arguments:");
             writer.WriteEndTag();
 
             writer.WriteStartTag("ul");
-            var args = storedProcRow.Parameters;
+            var args = apiMethod.Parameters;
             if (args.Count > 0)
             {
                 foreach (var arg in args)
@@ -221,37 +221,37 @@ namespace Privobex.Web.Handlers.Api
             writer.WriteEndTag();
             writer.WriteStartTag("pre");
             writer.WriteAttribute("class", "code");
-            switch (storedProcRow.ReturnType)
+            switch (apiMethod.ReturnType)
             {
                 case ApiMethodReturnType.Void:
                     writer.Write(FormatDataType(typeof(void)));
                     break;
 
                 case ApiMethodReturnType.Row:
-                    WriteType(writer, storedProcRow.Method.ReturnType, 0);
+                    WriteType(writer, apiMethod.Method.ReturnType, 0);
                     break;
 
                 // For tables the return type is assumed to be generic with the row type as its
                 // first type argument.
                 case ApiMethodReturnType.Table:
                     writer.WriteLine('[');
-                    WriteType(writer, storedProcRow.Method.ReturnType.GetGenericArguments()[0], 1);
+                    WriteType(writer, apiMethod.Method.ReturnType.GetGenericArguments()[0], 1);
                     writer.WriteLine(']');
                     break;
 
                 // A set is shown as an object whose properties are each a list of rows.
                 case ApiMethodReturnType.Set:
-                    WriteMultiType(writer, storedProcRow.Method.ReturnType, 0);
+                    WriteMultiType(writer, apiMethod.Method.ReturnType, 0);
                     break;
 
                 case ApiMethodReturnType.OutParameter:
                     // Assumes at least one out parameter exists; First throws otherwise.
-                    writer.Write(FormatDataType(storedProcRow.Parameters.First(p => p.IsOut).Type));
+                    writer.Write(FormatDataType(apiMethod.Parameters.First(p => p.IsOut).Type));
                     break;
             }
             writer.WriteEndTag();
 
-            if (!string.IsNullOrWhiteSpace(storedProcRow.Remarks))
+            if (!string.IsNullOrWhiteSpace(apiMethod.Remarks))
             {
                 writer.WriteStartTag("p");
                 WriteElementString(writer, "em", "Remarks:");
@@ -261,7 +261,7 @@ namespace Privobex.Web.Handlers.Api
                 bool isInCode = false;
                 // Remarks lines starting with a tab form code blocks: consecutive tabbed lines
                 // share one pre element, the tab is removed, and other lines are joined with br.
-                foreach (var line in Regex.Split(storedProcRow.Remarks, @"\r?\n"))
+                foreach (var line in Regex.Split(apiMethod.Remarks, @"\r?\n"))
                 {
                     if (line.StartsWith("\t"))
                     {
@@ -330,7 +330,7 @@ namespace Privobex.Web.Handlers.Api
         private static object CoerceProperty(Type targetType, JToken value)
         {
             Type actualType = Nullable.GetUnderlyingType(targetType) ?? targetType;
-            if ((object)value == null || value.Type == JTokenType.Null)
+            if (value == null || value.Type == JTokenType.Null)
             {
                 // Null is allowed only for reference types or Nullable<T>; a plain value-type
                 // parameter rejects it.
